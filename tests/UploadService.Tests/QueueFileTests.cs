@@ -13,8 +13,7 @@ namespace UploadService.Tests
         [Fact]
         public void LoadsGoodQueueFileAndEmptyForBrokenOne()
         {
-            foreach (var file in Directory.GetFiles(LogPaths.Folder, "*.json"))
-                File.Delete(file);
+            Services.ClearData();
             File.WriteAllText(LogPaths.SuccessUrls, "[{\"GroupKey\":\"g\"}]");
             File.WriteAllText(LogPaths.FailedUrls, "[{broken");
 
