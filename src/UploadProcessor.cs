@@ -141,8 +141,8 @@ namespace UploadService.Upload
         {
             // Received and waiting files are saved together into the waiting-data file. After a
             // restart, files that were only received come back in WaittingCollection and are
-            // re-uploaded with isNewFile false.
-            Task.Run(async () =>
+            // re-uploaded with isNewFile false. RecordData takes the snapshot inside its lock.
+            _ = RecordData(LogPaths.WaittingData, () =>
             {
                 var collection = new ObservableCollection<FileData>();
                 foreach (var x in WaittingCollection)
@@ -154,7 +154,7 @@ namespace UploadService.Upload
                     collection.Add(x);
                 }
 
-                await RecordData(LogPaths.WaittingData, Serializer.ToJson(collection));
+                return Serializer.ToJson(collection);
             });
         }
 
@@ -249,14 +249,14 @@ namespace UploadService.Upload
         {
             // Each collection is saved to its own file on every change. Received and waiting share
             // one handler and one file.
-            ValidCollection.CollectionChanged += async (sender, args) => { await RecordData(LogPaths.SuccessUrls, sender.ToJson()); };
-            InvalidCollection.CollectionChanged += async (sender, args) => { await RecordData(LogPaths.FailedUrls, sender.ToJson()); };
+            ValidCollection.CollectionChanged += async (sender, args) => { await RecordData(LogPaths.SuccessUrls, sender.ToJson); };
+            InvalidCollection.CollectionChanged += async (sender, args) => { await RecordData(LogPaths.FailedUrls, sender.ToJson); };
             ReceivedCollection.CollectionChanged += OnCollectionChanged;
             WaittingCollection.CollectionChanged += OnCollectionChanged;
-            SuccessCollection.CollectionChanged += async (sender, args) => { await RecordData(LogPaths.SuccessData, sender.ToJson()); };
-            FailedCollection.CollectionChanged += async (sender, args) => { await RecordData(LogPaths.FailedData, sender.ToJson()); };
-            RetryCollection.CollectionChanged += async (sender, args) => { await RecordData(LogPaths.RetryData, sender.ToJson()); };
-            GroupStates.CollectionChanged += async (sender, args) => { await RecordData(LogPaths.GroupUploadResult, sender.ToJson()); };
+            SuccessCollection.CollectionChanged += async (sender, args) => { await RecordData(LogPaths.SuccessData, sender.ToJson); };
+            FailedCollection.CollectionChanged += async (sender, args) => { await RecordData(LogPaths.FailedData, sender.ToJson); };
+            RetryCollection.CollectionChanged += async (sender, args) => { await RecordData(LogPaths.RetryData, sender.ToJson); };
+            GroupStates.CollectionChanged += async (sender, args) => { await RecordData(LogPaths.GroupUploadResult, sender.ToJson); };
         }
 
         /// <summary>
@@ -281,10 +281,11 @@ namespace UploadService.Upload
         /// 将接受到的数据记录到本地
         /// </summary>
         /// <param name="path">相应的文件路径</param>
-        /// <param name="content">写入的文本内容</param>
-        private static async Task RecordData(string path, string content)
+        /// <param name="content">生成写入的文本内容</param>
+        private static async Task RecordData(string path, Func<string> content)
         {
-            // Each change rewrites the whole file with a full snapshot. Write errors are only
+            // Each change rewrites the whole file with a full snapshot, taken inside the lock so
+            // that the last write holds the latest state. Snapshot and write errors are only
             // logged, so the in-memory state carries on unchanged.
             await Task.Run(() =>
             {
@@ -292,7 +293,7 @@ namespace UploadService.Upload
                 {
                     try
                     {
-                        File.WriteAllText(path, content);
+                        File.WriteAllText(path, content());
                     }
                     catch (Exception e)
                     {
@@ -364,6 +365,7 @@ namespace UploadService.Upload
                     if (state != null)
                     {
                         state.IsUploadSuccess = false;
+                        await RecordData(LogPaths.GroupUploadResult, GroupStates.ToJson);
                     }
 
                     await GroupUploadResult(fileData);
@@ -389,6 +391,7 @@ namespace UploadService.Upload
                 if (state != null)
                 {
                     state.IsUploadSuccess = false;
+                    await RecordData(LogPaths.GroupUploadResult, GroupStates.ToJson);
                 }
 
                 await GroupUploadResult(fileData);
@@ -430,6 +433,7 @@ namespace UploadService.Upload
                 if (state != null)
                 {
                     state.IsUploadSuccess = false;
+                    await RecordData(LogPaths.GroupUploadResult, GroupStates.ToJson);
                 }
             }
 
@@ -484,11 +488,12 @@ namespace UploadService.Upload
                     if (isUploadSuccess)
                     {
                         //删除已经上传完的文件
-                        foreach (var t in UploadingFiles)
+                        foreach (var t in UploadingFiles.ToArray())
                         {
-                            // Deletion covers every entry in UploadingFiles, which describes only
-                            // the latest group. It happens only when the valid record asks for it.
-                            if (validData.IsDeleteUploadedFile)
+                            // Deletion covers this group's entries in UploadingFiles, which describes
+                            // only the latest group, so an older group's files are kept. It happens
+                            // only when the valid record asks for it.
+                            if (validData.IsDeleteUploadedFile && t.FileData.GroupKey == validData.GroupKey)
                             {
                                 await DeleteFile(t.FileData.FilePath);
                             }
@@ -496,7 +501,7 @@ namespace UploadService.Upload
                     }
                     else
                     {
-                        UploadingFiles.Clear();
+                        UploadingFiles.RemoveAll(t => t.FileData.GroupKey == validData.GroupKey);
                         Logger.Info("清空正在上传且上传失败了的文件组");
                         await InvalidNotify(invalidData);
                     }
@@ -645,7 +650,8 @@ namespace UploadService.Upload
                             var errorInfo = string.Empty;
                             if (response.Error is WebException webException && webException.Response != null)
                             {
-                                errorInfo = $"{webException.Response.GetResponseStream()}";
+                                using var reader = new StreamReader(webException.Response.GetResponseStream());
+                                errorInfo = reader.ReadToEnd();
                             }
 
                             Logger.Error(validData.GroupKey, $"通知服务器 数据组{validData.GroupKey}上传完成 出现异常\r\n" +
@@ -723,7 +729,8 @@ namespace UploadService.Upload
                     var errorInfo = string.Empty;
                     if (response.Error is WebException webException && webException.Response != null)
                     {
-                        errorInfo = $"{webException.Response.GetResponseStream()}";
+                        using var reader = new StreamReader(webException.Response.GetResponseStream());
+                        errorInfo = reader.ReadToEnd();
                     }
                     Logger.Error(invalidData.GroupKey, $"通知服务器 数据组{invalidData.GroupKey}上传失败 异常\r\n" +
                                                 $"成功状态：{response.Success}\r\n" +
@@ -815,7 +822,8 @@ namespace UploadService.Upload
             var errorInfo = string.Empty;
             if (response.Error is WebException webException && webException.Response != null)
             {
-                errorInfo = $"{webException.Response.GetResponseStream()}";
+                using var reader = new StreamReader(webException.Response.GetResponseStream());
+                errorInfo = reader.ReadToEnd();
             }
             Logger.Error(fileData.GroupKey, $"通知服务器 单个文件{fileData.GroupKey}上传结果 异常\r\n" +
                                             $"成功状态：{response.Success}\r\n" +
@@ -846,7 +854,8 @@ namespace UploadService.Upload
                     var errorInfo = string.Empty;
                     if (response.Error is WebException webException && webException.Response != null)
                     {
-                        errorInfo = $"{webException.Response.GetResponseStream()}";
+                        using var reader = new StreamReader(webException.Response.GetResponseStream());
+                        errorInfo = reader.ReadToEnd();
                     }
                     Logger.Error(groupKey, $"通知服务器 {groupKey}取消上传 异常\r\n" +
                                     $"成功状态：{response.Success}\r\n" +

@@ -61,6 +61,28 @@ namespace UploadService.Tests
         }
 
         [Fact]
+        public async Task OlderGroupFinishingAfterNewerOneKeepsNewerGroupsFiles()
+        {
+            await using var services = await Services.StartAsync();
+            var big = Path.Combine(services.Folder, "big.bin");
+            var b = Path.Combine(services.Folder, "b.txt");
+            System.IO.File.WriteAllBytes(big, new byte[10_000_000]);
+            System.IO.File.WriteAllText(b, "beta");
+
+            await PostGroup(services, new UploadGroup
+            {
+                GroupKey = "g8",
+                Files = new List<FileData> { File("big", big) },
+                ValidData = new GroupValidData { IsDeleteUploadedFile = true }
+            });
+            await PostGroup(services, new UploadGroup { GroupKey = "g9", Files = new List<FileData> { File("b", b) } });
+
+            await Services.Until(() => services.Requests().Length == 2);
+            Assert.Equal(new[] { Result("big", true), Result("b", true) }, services.Requests());
+            Assert.True(System.IO.File.Exists(b));
+        }
+
+        [Fact]
         public async Task RetriesMissingFileOnceThenNotifiesFailure()
         {
             await using var services = await Services.StartAsync();
