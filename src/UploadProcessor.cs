@@ -459,7 +459,7 @@ namespace UploadService.Upload
             {
                 validData = ValidCollection.FirstOrDefault(groupValidData => groupValidData.GroupKey == fileData.GroupKey);
                 invalidData =
-                    InvalidCollection.FirstOrDefault(groupValidData => groupValidData.GroupKey == fileData.GroupKey);
+                    InvalidCollection.FirstOrDefault(groupInvalidData => groupInvalidData.GroupKey == fileData.GroupKey);
 
                 //判断整个文件是否传输完毕
                 isAllUploaded = validData != null
@@ -683,7 +683,7 @@ namespace UploadService.Upload
                         ValidCollection.Remove(validData);
                         Console.WriteLine(@"Remove ValidData in ValidNotify " + validData.GroupKey);
                         //移除无效队列中相应的记录
-                        var invalidDatalist = InvalidCollection.Where(groupValidData => groupValidData.GroupKey == validData.GroupKey).ToList();
+                        var invalidDatalist = InvalidCollection.Where(groupInvalidData => groupInvalidData.GroupKey == validData.GroupKey).ToList();
                         if (invalidDatalist.Any())
                         {
                             foreach (var invalidData in invalidDatalist)
@@ -839,7 +839,7 @@ namespace UploadService.Upload
         public async Task CancelNotifyAsync(string groupKey)
         {
             var invalidData =
-                InvalidCollection.FirstOrDefault(groupValidData => groupValidData.GroupKey == groupKey);
+                InvalidCollection.FirstOrDefault(groupInvalidData => groupInvalidData.GroupKey == groupKey);
             // Without cancel requests the invalid record is kept.
             if (invalidData?.CancelUploadRequestData == null || invalidData.CancelUploadRequestData.Count == 0)
                 return;
@@ -899,7 +899,7 @@ namespace UploadService.Upload
 
             // Once ValidNotify has removed the group's valid record, the group counts as done and
             // reports 100.
-            if (ValidCollection.All(fileData => fileData.GroupKey != groupKey))
+            if (ValidCollection.All(groupValidData => groupValidData.GroupKey != groupKey))
             {
                 Logger.Info("文件组" + groupKey + "上传完毕，上传进度为100%");
                 return 100;
